@@ -1,0 +1,154 @@
+using FirmwareUpdater.Models;
+using STMTCPClient.Language;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace FirmwareUpdater.Utilities
+{
+    /// <summary>
+    /// 固件文件解析器
+    /// 负责从本地文件中读取固件信息（PCB Code、CRC、File SN 等）
+    /// </summary>
+    public class FirmwareParser
+    {
+        /// <summary>
+        /// 为设备列表批量加载固件文件信息
+        /// </summary>
+        public static void LoadFiles(ref IEnumerable<DeviceInfo> devices, string path) // 加载本地固件文件
+        {
+            if (devices == null) return;
+            foreach (var d in devices)
+            {
+                if (d == null) continue;
+                if (!string.IsNullOrEmpty(d.Firmware.FileSerialNumber))
+                {
+                    ParseFile(path + "\\" + d.Firmware.FileSerialNumber + ".bin", ref d.Firmware);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 解析单个固件文件，提取 PCB Code、CRC、File SN 等信息
+        /// </summary>
+        public static bool ParseFile(string LocalFile, ref FirmwareFileInfo info)
+        {
+            info.FileIsOK = false;
+            info.err_message = LocalFile + "," + LanguageHelper.SysLang.Nofile;
+            info.DefaultIP = "";
+
+            if (!File.Exists(LocalFile))
+            {
+                info.HexList.Clear();
+                return false;
+            }
+
+            info.err_message = Path.GetFileName(LocalFile);
+
+            // 打开固件文件
+            BinaryReader br = new BinaryReader(File.Open(LocalFile, FileMode.Open));
+            FileInfo fif = new FileInfo(LocalFile);
+
+            info.Crc = 0;
+            info.PcbCode = 0;
+            bool result = false;
+            info.HexList.Clear();
+
+            int rindex = 0;
+
+            // 循环读取文件的每一个BUF
+            while (br.BaseStream.Position < br.BaseStream.Length)
+            {
+                THexRec_ c_hexRec = new THexRec_();
+                c_hexRec.Index = rindex;
+                rindex++;
+                c_hexRec.buf = br.ReadBytes(512);
+
+                if (c_hexRec.buf.Length < 256) // 长度不足 256 的 BUF 为固件文件信息
+                {
+                    info.PcbCode = Convert.ToUInt16((c_hexRec.buf[1] * 256 + c_hexRec.buf[0]) & 0xffff);
+                    info.Crc = Convert.ToUInt16((c_hexRec.buf[3] * 256 + c_hexRec.buf[2]) & 0xffff);
+                    info.DefaultIP = System.Text.Encoding.Default.GetString(c_hexRec.buf, 4, 15);
+                    info.FileSerialNumber = Encoding.Default.GetString(c_hexRec.buf, 19, 6);
+                    if (c_hexRec.buf.Length >= 41)
+                    {
+                        byte[] _serial = new byte[16];
+                        Array.Copy(c_hexRec.buf, 25, _serial, 0, 16);
+                        GetSerialLine(_serial, ref info); // 解析加密数据获取文件序列号
+                    }
+                    result = true;
+                }
+                else info.HexList.Add(c_hexRec);
+            }
+
+            br.Close();
+            br.Dispose();
+
+            info.FileSize = (uint)(info.HexList.Count * 512);
+            if (!result) info.err_message += LanguageHelper.SysLang.ECCError;
+            if (!(info.HexList.Count > 0)) info.err_message += LanguageHelper.SysLang.FileError;
+            if (result)
+            {
+                if (!string.IsNullOrEmpty(info.PcbCode.ToString("X2")))
+                    info.err_message += string.Format(",FilePCB={0}", info.PcbCode.ToString("X2"));
+                if (!string.IsNullOrEmpty(info.DefaultIP))
+                    info.err_message += ",IP:" + info.DefaultIP;
+                if (!string.IsNullOrEmpty(info.FileSerialNumber))
+                    info.err_message += ",Serial:" + info.FileSerialNumber;
+            }
+
+            info.FileIsOK = result && info.HexList.Count > 0;
+            return info.FileIsOK;
+        }
+
+        /// <summary>
+        /// AES 解密
+        /// </summary>
+        private static byte[] Decrypt(byte[] value, byte[] keyArray, int len)
+        {
+            var service = Aes.Create();
+            service.KeySize = 128;
+            service.Key = keyArray;
+            service.Mode = CipherMode.ECB;
+            service.Padding = PaddingMode.Zeros;
+            var transform = service.CreateDecryptor();
+            var resultArray = transform.TransformFinalBlock(value, 0, len);
+            return resultArray;
+        }
+
+        /// <summary>
+        /// 从固件文件的加密数据块中解析文件序列号
+        /// </summary>
+        private static void GetSerialLine(byte[] datas, ref FirmwareFileInfo info)
+        {
+            bool bMatch = true;
+
+            if (datas.Length < 16) return;
+
+            byte[] keys = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_");
+            keys[3] = (byte)(info.PcbCode >> 8);
+            keys[1] = (byte)(info.PcbCode);
+
+            try
+            {
+                // 对加密数据块进行 AES 解码
+                datas = Decrypt(datas, keys, datas.Length);
+                byte[] _devID = new byte[6];
+                Array.Copy(datas, 4, _devID, 0, 6);
+                bool bCheck = false;
+                for (int i = 0; i < 6; i++)
+                {
+                    if (_devID[i] < 0x30) bCheck |= bMatch;
+                    if (_devID[i] > 0x7A) bCheck |= bMatch;
+                }
+                if (!bCheck) info.FileSerialNumber = Encoding.ASCII.GetString(_devID);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+        }
+    }
+}

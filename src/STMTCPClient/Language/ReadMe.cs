@@ -1,0 +1,9 @@
+namespace STMTCPClient.Language
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    class ReadMe
+    {        
+    }
+}
