@@ -220,7 +220,8 @@ namespace FirmwareUpdater.Communication
                 return new CommunicationResult<bool>
                 {
                     IsSuccess = result,
-                    Data = result
+                    Data = result,
+                    ErrMessage = _tcpClient.LastConnectError
                 };
             }
             catch (Exception ex)

@@ -26,7 +26,7 @@ namespace FirmwareUpdater.Services
         public event EventHandler<UpgradeResult> OnDeviceStepCompleted;
 
         /// <summary>批量升级全部完成时触发（比 OnUpgradeCompleted 更适合 UI 消费）</summary>
-        public event EventHandler<UpgradeSummary> OnBatchCompleted;
+        public event EventHandler<Models.UpgradeSummary> OnBatchCompleted;
 
         /// <summary>单设备升级完成时触发（兼容旧接口）</summary>
         public event EventHandler<UpgradeResult> OnUpgradeCompleted;
@@ -92,7 +92,7 @@ namespace FirmwareUpdater.Services
             engine.OnUpgradeCompleted += (s, e) =>
             {
                 _isRunning = false;
-                OnBatchCompleted?.Invoke(this, new UpgradeSummary
+                OnBatchCompleted?.Invoke(this, new Models.UpgradeSummary
                 {
                     Total = 1,
                     Success = e.IsSuccess ? 1 : 0,
@@ -159,7 +159,7 @@ namespace FirmwareUpdater.Services
             _isRunning = false;
 
             // 统计结果
-            var summary = new UpgradeSummary
+            var summary = new Models.UpgradeSummary
             {
                 Total = _engines.Count,
                 Success = _engines.Count(e => e.State.IsSuccess && e.State.IsCompleted),
@@ -219,7 +219,7 @@ namespace FirmwareUpdater.Services
             _isRunning = false;
 
             // 统计结果
-            var summary = new UpgradeSummary
+            var summary = new Models.UpgradeSummary
             {
                 Total = _engines.Count,
                 Success = _engines.Count(e => e.State.IsSuccess),
