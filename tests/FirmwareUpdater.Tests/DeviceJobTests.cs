@@ -34,6 +34,7 @@ namespace FirmwareUpdater.Tests
         {
             _facade.Dispose();
             _devices.ForEach(d => d.Dispose());
+            Directory.Delete(_dir, true);
         }
 
         private StandInDevice Device(string ip, string serial, ushort pcbCode = 0x1A2B)
