@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using DeviceStandIn;
 using FirmwareUpdater.Models;
@@ -64,6 +66,9 @@ namespace FirmwareUpdater.Tests
             Assert.Null(devices[1].Firmware.DeviceSerialNumber);
             Assert.Equal(1, _summary.Success);
             Assert.Equal(1, _summary.Failed);
+
+            await _facade.StartBatchGetVerAsync(devices); // a second query counts only its own devices
+            Assert.Equal(2, _summary.Total);
         }
 
         [Fact]
@@ -144,6 +149,37 @@ namespace FirmwareUpdater.Tests
             Assert.Equal(UpgradeStep.Stopped, states.Single().CurrentStep);
             Assert.False(states.Single().IsCompleted);
             Assert.Equal(1, _steps.Count(s => s.Step == UpgradeStep.WriteSector));
+        }
+
+        [Fact]
+        public async Task StopAll_DuringABatchCountsItsDevicesAndLeavesTheNextRunRunning()
+        {
+            Device("127.0.0.71", "810142");
+            Firmware("810142", 0x1A2B, out _);
+            var silent = new TcpListener(IPAddress.Parse("127.0.0.72"), 80); // takes the request, never answers
+            silent.Start();
+            var device = new DeviceInfo { IPAddress = "127.0.0.71" };
+            device.Firmware.FileSerialNumber = "810142";
+            Task next = null;
+            var summaries = new List<Models.UpgradeSummary>();
+            _facade.OnBatchCompleted += (s, e) => summaries.Add(e);
+            _facade.OnDeviceStepCompleted += (s, e) =>
+            {
+                if (e.Step == UpgradeStep.WriteSector && next == null)
+                {
+                    _facade.StopAll();
+                    next = _facade.StartBatchGetVerAsync(new[] { new DeviceInfo { IPAddress = "127.0.0.72" } });
+                }
+            };
+
+            await _facade.StartBatchUpgradeAsync(new[] { device }, _dir);
+
+            Assert.Equal(1, summaries[0].Total);
+            Assert.Equal(1, summaries[0].Cancelled);
+            Assert.True(_facade.IsRunning); // the version query started after the stop
+            await next;
+            Assert.False(_facade.IsRunning);
+            silent.Stop();
         }
     }
 }

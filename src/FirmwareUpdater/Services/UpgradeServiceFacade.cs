@@ -130,11 +130,13 @@ namespace FirmwareUpdater.Services
             
             var deviceList = devices.ToList();
             var tasks = new List<Task>();
+            var engines = new List<UpgradeEngine>(); // 本次运行的引擎（StopAll 会清空 _engines）
 
             foreach (var device in deviceList)
             {
                 var engine = new UpgradeEngine(device);
                 _engines.Add(engine);
+                engines.Add(engine);
 
                 // 单设备步骤完成事件
                 engine.OnStepCompleted += (s, e) =>
@@ -155,16 +157,16 @@ namespace FirmwareUpdater.Services
             // 等待所有设备升级完成
             await Task.WhenAll(tasks);
 
-            // 所有设备升级完成
-            _isRunning = false;
+            // 所有设备升级完成（停止后已开始的新运行不受影响）
+            if (engines.All(_engines.Contains)) _isRunning = false;
 
             // 统计结果
             var summary = new Models.UpgradeSummary
             {
-                Total = _engines.Count,
-                Success = _engines.Count(e => e.State.IsSuccess && e.State.IsCompleted),
-                Failed = _engines.Count(e => !e.State.IsSuccess && e.State.IsCompleted),
-                Cancelled = _engines.Count(e => e.State.CurrentStep == UpgradeStep.Stopped)
+                Total = engines.Count,
+                Success = engines.Count(e => e.State.IsSuccess && e.State.IsCompleted),
+                Failed = engines.Count(e => !e.State.IsSuccess && e.State.IsCompleted),
+                Cancelled = engines.Count(e => e.State.CurrentStep == UpgradeStep.Stopped)
             };
 
             OnBatchCompleted?.Invoke(this, summary);
@@ -179,15 +181,18 @@ namespace FirmwareUpdater.Services
         {
             if (_isRunning) return;
 
+            _engines.Clear();
             _isBatchMode = true;
             _isRunning = true;
             var deviceList = devices.ToList();
             var tasks = new List<Task>();
+            var engines = new List<UpgradeEngine>(); // 本次运行的引擎（StopAll 会清空 _engines）
 
             foreach (var device in deviceList)
             {
                 var engine = new UpgradeEngine(device);
                 _engines.Add(engine);
+                engines.Add(engine);
 
                 // 单设备步骤完成事件
                 engine.OnStepCompleted += (s, e) =>
@@ -215,16 +220,16 @@ namespace FirmwareUpdater.Services
             await Task.WhenAll(tasks);
 
 
-            // 所有设备完成
-            _isRunning = false;
+            // 所有设备完成（停止后已开始的新运行不受影响）
+            if (engines.All(_engines.Contains)) _isRunning = false;
 
             // 统计结果
             var summary = new Models.UpgradeSummary
             {
-                Total = _engines.Count,
-                Success = _engines.Count(e => e.State.IsSuccess),
-                Failed = _engines.Count(e => !e.State.IsSuccess && e.State.IsCompleted),
-                Cancelled = _engines.Count(e => e.State.CurrentStep == UpgradeStep.Stopped)
+                Total = engines.Count,
+                Success = engines.Count(e => e.State.IsSuccess),
+                Failed = engines.Count(e => !e.State.IsSuccess && e.State.IsCompleted),
+                Cancelled = engines.Count(e => e.State.CurrentStep == UpgradeStep.Stopped)
             };
 
             OnBatchCompleted?.Invoke(this, summary);
