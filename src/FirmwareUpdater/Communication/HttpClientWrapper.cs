@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using STMTCPClient.DB;
 
 namespace FirmwareUpdater.Communication
 {
@@ -33,9 +34,9 @@ namespace FirmwareUpdater.Communication
         private readonly int _timeoutSeconds;
         private bool _disposed;
 
-        // 固定认证信息
-        private readonly string _username = "admin";
-        private readonly string _password = "<device-password>";
+        // 认证信息：设置文件（LanguageHelper 打开的 ini）[Device] 节的 UserName、Password，缺省为固定值
+        private readonly string _username = IniHelper.Read("Device", "UserName", "admin", 255);
+        private readonly string _password = IniHelper.Read("Device", "Password", "<device-password>", 255);
 
         /// <summary>
         /// Default 2 seconds, which gives a 2000 ms request timeout.
@@ -55,10 +56,11 @@ namespace FirmwareUpdater.Communication
                 var request = (HttpWebRequest)WebRequest.Create(url);
 
                 // 超时机制，确保无法连接的设备能够及时关闭请求并返回失败
-                var cts = new CancellationTokenSource(1000);
-                // The request is aborted after 1000 ms whatever request.Timeout says. The abort
-                // surfaces as a WebException and becomes a failed result.
-                cts.Token.Register(() => request.Abort());
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+                cts.CancelAfter(1000);
+                // The request is aborted after 1000 ms whatever request.Timeout says, or when the
+                // caller cancels. The abort surfaces as a WebException and becomes a failed result.
+                using var registration = cts.Token.Register(() => request.Abort());
 
                 // A null proxy skips system proxy detection, so devices on the LAN are contacted
                 // directly.
@@ -194,8 +196,9 @@ namespace FirmwareUpdater.Communication
 
                 var request = (HttpWebRequest)WebRequest.Create(url);
 
-                var cts = new CancellationTokenSource(1000);
-                cts.Token.Register(() => request.Abort());
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+                cts.CancelAfter(_timeoutSeconds * 1000);
+                using var registration = cts.Token.Register(() => request.Abort());
 
                 request.Method = "POST";
                 request.ContentType = "application/json";
@@ -242,7 +245,7 @@ namespace FirmwareUpdater.Communication
             }
             catch (WebException ex)
             {
-                var response = ex.Response as HttpWebResponse;
+                using var response = ex.Response as HttpWebResponse;
 
                 return new HttpResult<T>
                 {
@@ -276,8 +279,9 @@ namespace FirmwareUpdater.Communication
             {
                 var request = (HttpWebRequest)WebRequest.Create(url);
 
-                var cts = new CancellationTokenSource(1000);
-                cts.Token.Register(() => request.Abort());
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+                cts.CancelAfter(_timeoutSeconds * 1000);
+                using var registration = cts.Token.Register(() => request.Abort());
 
                 request.Method = method;
                 request.ContentType = "application/json";
@@ -339,7 +343,7 @@ namespace FirmwareUpdater.Communication
             }
             catch (WebException ex)
             {
-                var response = ex.Response as HttpWebResponse;
+                using var response = ex.Response as HttpWebResponse;
                 // ErrorMessage here is the bare exception text, without the localized prefix.
                 return new HttpResult<string>
                 {
