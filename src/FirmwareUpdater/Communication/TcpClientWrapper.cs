@@ -9,8 +9,8 @@ using FirmwareUpdater.Communication.Protocol;
 namespace FirmwareUpdater.Communication
 {
     /// <summary>
-    /// Only one request can be outstanding at a time. Every chunk read is handed to whichever
-    /// request is pending.
+    /// Only one request can be outstanding at a time. The bytes read are gathered into one whole
+    /// frame, which is handed to the pending request if it answers that request's command.
     /// </summary>
     public class TcpClientWrapper : IDisposable
     {
@@ -18,6 +18,8 @@ namespace FirmwareUpdater.Communication
         private NetworkStream _stream;
         private readonly byte[] _receiveBuffer = new byte[4096];
         private TaskCompletionSource<byte[]> _pendingResponse;
+        private int _pendingCommand; // 等待中请求的命令字节
+        private readonly MemoryStream _received = new MemoryStream(); // 尚未收全的应答字节
         private Task _receiveTask;
         /// <summary>
         /// An int so Interlocked and Volatile can act on it.
@@ -101,6 +103,7 @@ namespace FirmwareUpdater.Communication
 
                     // The fields are assigned only after a successful connect, so a failed attempt
                     // leaves the previous state untouched.
+                    if (_tcpClient != null) Disconnect(); // 释放上一次的连接
                     _tcpClient = client;
                     _stream = client.GetStream();
                     _isConnected = true;
@@ -183,6 +186,8 @@ namespace FirmwareUpdater.Communication
                 // loop's lock.
                 tcs = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _pendingResponse = tcs;
+                _pendingCommand = sendData.Length > 2 ? sendData[2] : -1;
+                _received.SetLength(0); // 上一请求残留的字节不属于本次应答
             }
 
             try
@@ -191,8 +196,10 @@ namespace FirmwareUpdater.Communication
 
                 // The timeout counts from the end of the write. A cancelled token completes this
                 // delay at once, and the check below tells cancel from timeout.
-                var timeoutTask = Task.Delay(timeoutMs, token);
+                using var delayCts = CancellationTokenSource.CreateLinkedTokenSource(token);
+                var timeoutTask = Task.Delay(timeoutMs, delayCts.Token);
                 var completed = await Task.WhenAny(tcs.Task, timeoutTask).ConfigureAwait(false);
+                delayCts.Cancel(); // 应答先到时停止计时器，免得大量计时器留到程序退出
 
                 if (completed == timeoutTask)
                 {
@@ -201,8 +208,8 @@ namespace FirmwareUpdater.Communication
                     return TcpResult.Fail(STMTCPClient.Language.LanguageHelper.SysLang.Err_Outtime);
                 }
 
-                // The reply is exactly the bytes of one read, up to 4096, and ValidateResponse
-                // judges that chunk.
+                // The reply is the frame that the receive loop gathered (or, if its header is
+                // wrong, the bytes read so far), and ValidateResponse judges it.
                 byte[] data = await tcs.Task.ConfigureAwait(false);
 
                 // 使用 ProtocolBuilder.ValidateResponse 进行完整协议验证
@@ -258,9 +265,20 @@ namespace FirmwareUpdater.Communication
                     lock (this)
                     {
                         var pending = _pendingResponse;
-                        // Bytes that arrive while no request is pending are dropped. TrySetResult
-                        // ignores any later chunk for the same request.
-                        pending?.TrySetResult(data);
+                        // Bytes that arrive while no request is pending are dropped. A reply may
+                        // take several reads: the bytes are gathered until the length field is met.
+                        // A late reply to an earlier request's command is dropped. TrySetResult
+                        // ignores any later frame for the same request.
+                        if (pending == null) continue;
+                        _received.Write(data, 0, bytesRead);
+                        byte[] frame = _received.ToArray();
+                        bool header = frame[0] == ProtocolBuilder.Header1 && (frame.Length < 2 || frame[1] == ProtocolBuilder.Header2);
+                        int length = frame.Length < 5 ? int.MaxValue : frame[3] + (frame[4] << 8) + ProtocolBuilder.FrameOverhead;
+                        if (header && frame.Length < length) continue;
+                        _received.SetLength(0);
+                        if (header && frame[2] != _pendingCommand) continue;
+                        if (header) Array.Resize(ref frame, length);
+                        pending.TrySetResult(frame);
                     }
                 }
             }
@@ -313,7 +331,7 @@ namespace FirmwareUpdater.Communication
             lock (this)
             {
                 var pending = _pendingResponse;
-                pending?.TrySetException(new IOException(STMTCPClient.Language.LanguageHelper.SysLang.BtnStart));
+                pending?.TrySetException(new IOException(STMTCPClient.Language.LanguageHelper.SysLang.Cnn_IsClose));
             }
         }
 
