@@ -48,7 +48,7 @@ namespace FirmwareUpdater.Utilities
             info.err_message = Path.GetFileName(LocalFile);
 
             // 打开固件文件
-            BinaryReader br = new BinaryReader(File.Open(LocalFile, FileMode.Open));
+            using BinaryReader br = new BinaryReader(File.Open(LocalFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             FileInfo fif = new FileInfo(LocalFile);
 
             info.Crc = 0;
@@ -66,6 +66,7 @@ namespace FirmwareUpdater.Utilities
                 rindex++;
                 c_hexRec.buf = br.ReadBytes(512);
 
+                if (c_hexRec.buf.Length < 25) continue; // 不足 25 字节的信息块无效，按文件错误报告
                 if (c_hexRec.buf.Length < 256) // 长度不足 256 的 BUF 为固件文件信息
                 {
                     info.PcbCode = Convert.ToUInt16((c_hexRec.buf[1] * 256 + c_hexRec.buf[0]) & 0xffff);
