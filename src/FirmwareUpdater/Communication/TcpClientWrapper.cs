@@ -259,9 +259,6 @@ namespace FirmwareUpdater.Communication
                         break;
                     }
 
-                    byte[] data = new byte[bytesRead];
-                    Buffer.BlockCopy(_receiveBuffer, 0, data, 0, bytesRead);
-
                     lock (this)
                     {
                         var pending = _pendingResponse;
@@ -270,7 +267,7 @@ namespace FirmwareUpdater.Communication
                         // A late reply to an earlier request's command is dropped. TrySetResult
                         // ignores any later frame for the same request.
                         if (pending == null) continue;
-                        _received.Write(data, 0, bytesRead);
+                        _received.Write(_receiveBuffer, 0, bytesRead);
                         byte[] frame = _received.ToArray();
                         bool header = frame[0] == ProtocolBuilder.Header1 && (frame.Length < 2 || frame[1] == ProtocolBuilder.Header2);
                         int length = frame.Length < 5 ? int.MaxValue : frame[3] + (frame[4] << 8) + ProtocolBuilder.FrameOverhead;
