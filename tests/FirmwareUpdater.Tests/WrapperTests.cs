@@ -30,7 +30,7 @@ namespace FirmwareUpdater.Tests
 
         private string Url => "http://127.0.0.1:" + Port + "/HttpApi.xml";
 
-        /// <summary>Answers every HTTP request with 200 after the delay, on kept-alive connections.</summary>
+        /// <summary>Answers every HTTP request with 200 after the delay, then closes its connection.</summary>
         private List<string> ServeHttp(int delayMs)
         {
             var heads = new List<string>();
@@ -41,9 +41,9 @@ namespace FirmwareUpdater.Tests
                     var client = await _listener.AcceptTcpClientAsync();
                     var _ = Task.Run(async () =>
                     {
-                        var stream = client.GetStream();
-                        while (true)
+                        using (client)
                         {
+                            var stream = client.GetStream();
                             var head = new StringBuilder();
                             while (!head.ToString().EndsWith("\r\n\r\n"))
                             {
@@ -55,7 +55,7 @@ namespace FirmwareUpdater.Tests
                             int length = head.ToString().Contains("Content-Length: ") ? int.Parse(head.ToString().Split(new[] { "Content-Length: " }, 0)[1].Split('\r')[0]) : 0;
                             for (int i = 0; i < length; i++) stream.ReadByte();
                             await Task.Delay(delayMs);
-                            byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 14\r\n\r\n{\"err_code\":0}");
+                            byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 14\r\nConnection: close\r\n\r\n{\"err_code\":0}");
                             stream.Write(reply, 0, reply.Length);
                         }
                     });
