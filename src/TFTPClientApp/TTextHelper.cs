@@ -69,7 +69,7 @@ namespace TFTPClientApp
         /// <summary>
         /// Only length is checked: "12345" is rejected, and any six or more characters pass.
         /// </summary>
-        private static bool CheckSerail(string serial)
+        private static bool CheckSerial(string serial)
         {
             if (!string.IsNullOrEmpty(serial))
             {
@@ -125,7 +125,7 @@ namespace TFTPClientApp
                     if (!string.IsNullOrEmpty(tokens[1]))
                     {
                         string ss = tokens[1];
-                        if (CheckSerail(ss))
+                        if (CheckSerial(ss))
                         {
                             deviceInfo.HasFileSerial = true;
                             deviceInfo.Firmware.FileSerialNumber = ss;

@@ -47,7 +47,7 @@ namespace FirmwareUpdater.Core
         /// <summary>
         /// 仅获取设备版本；无论成功与否都触发一次 OnStepCompleted
         /// </summary>
-        public async Task<bool> BatcDeviceVersionAsync()
+        public async Task<bool> BatchDeviceVersionAsync()
         {
             State.IsRunning = true;
             State.StartTime = DateTime.Now;

@@ -213,7 +213,7 @@ namespace FirmwareUpdater.Services
                 };
 
                 // 启动单设备版本获取（不等待，让所有设备并行执行）
-                tasks.Add(engine.BatcDeviceVersionAsync());
+                tasks.Add(engine.BatchDeviceVersionAsync());
             }
 
             // 等待所有设备完成
@@ -258,7 +258,7 @@ namespace FirmwareUpdater.Services
             };
 
 
-            return await engine.BatcDeviceVersionAsync();
+            return await engine.BatchDeviceVersionAsync();
         }
         #endregion
 

@@ -21,11 +21,11 @@ namespace STMTCPClient.Language
         static LanguageHelper()
         {
             var path = System.IO.Path.GetTempPath();
-            var fileNmae = path + "\\CloudV3-Update-Tool.ini";
-            if (!File.Exists(fileNmae))
-                File.Create(fileNmae).Close();
+            var fileName = path + "\\CloudV3-Update-Tool.ini";
+            if (!File.Exists(fileName))
+                File.Create(fileName).Close();
 
-            IniHelper.FILEPATH = fileNmae;
+            IniHelper.FILEPATH = fileName;
             var lang = IniHelper.Read("DefaultLang", "DefaultLang", "", 255);
             if (String.IsNullOrEmpty(lang))
             {
