@@ -55,7 +55,7 @@ namespace FirmwareUpdater.Models
         public uint FileSize { get; set; }
 
         /// <summary>固件文件 Hex 数据块列表</summary>
-        public List<THexRec_> HexList { get; set; } = new List<THexRec_>();
+        public List<THexRec> HexList { get; set; } = new List<THexRec>();
     }
 
     /// <summary>

@@ -61,27 +61,27 @@ namespace FirmwareUpdater.Utilities
             // 循环读取文件的每一个BUF
             while (br.BaseStream.Position < br.BaseStream.Length)
             {
-                THexRec_ c_hexRec = new THexRec_();
-                c_hexRec.Index = rindex;
+                THexRec hexRec = new THexRec();
+                hexRec.Index = rindex;
                 rindex++;
-                c_hexRec.buf = br.ReadBytes(512);
+                hexRec.buf = br.ReadBytes(512);
 
-                if (c_hexRec.buf.Length < 25) continue; // 不足 25 字节的信息块无效，按文件错误报告
-                if (c_hexRec.buf.Length < 256) // 长度不足 256 的 BUF 为固件文件信息
+                if (hexRec.buf.Length < 25) continue; // 不足 25 字节的信息块无效，按文件错误报告
+                if (hexRec.buf.Length < 256) // 长度不足 256 的 BUF 为固件文件信息
                 {
-                    info.PcbCode = Convert.ToUInt16((c_hexRec.buf[1] * 256 + c_hexRec.buf[0]) & 0xffff);
-                    info.Crc = Convert.ToUInt16((c_hexRec.buf[3] * 256 + c_hexRec.buf[2]) & 0xffff);
-                    info.DefaultIP = System.Text.Encoding.Default.GetString(c_hexRec.buf, 4, 15);
-                    info.FileSerialNumber = Encoding.Default.GetString(c_hexRec.buf, 19, 6);
-                    if (c_hexRec.buf.Length >= 41)
+                    info.PcbCode = Convert.ToUInt16((hexRec.buf[1] * 256 + hexRec.buf[0]) & 0xffff);
+                    info.Crc = Convert.ToUInt16((hexRec.buf[3] * 256 + hexRec.buf[2]) & 0xffff);
+                    info.DefaultIP = System.Text.Encoding.Default.GetString(hexRec.buf, 4, 15);
+                    info.FileSerialNumber = Encoding.Default.GetString(hexRec.buf, 19, 6);
+                    if (hexRec.buf.Length >= 41)
                     {
                         byte[] _serial = new byte[16];
-                        Array.Copy(c_hexRec.buf, 25, _serial, 0, 16);
+                        Array.Copy(hexRec.buf, 25, _serial, 0, 16);
                         GetSerialLine(_serial, ref info); // 解析加密数据获取文件序列号
                     }
                     result = true;
                 }
-                else info.HexList.Add(c_hexRec);
+                else info.HexList.Add(hexRec);
             }
 
             br.Close();
