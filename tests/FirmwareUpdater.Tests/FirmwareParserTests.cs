@@ -24,7 +24,7 @@ namespace FirmwareUpdater.Tests
             File.WriteAllBytes(file, bytes);
 
             var info = new FirmwareFileInfo();
-            Assert.True(FirmwareParser.ParseFile(file, ref info), info.err_message);
+            Assert.True(FirmwareParser.ParseFile(file, ref info), info.ErrMessage);
 
             Assert.Equal(0x1A2B, info.PcbCode);
             Assert.Equal(FirmwareImage.Crc16(data), info.Crc);
@@ -40,12 +40,12 @@ namespace FirmwareUpdater.Tests
             var info = new FirmwareFileInfo();
             string missing = Path.Combine(_dir, "none.bin");
             Assert.False(FirmwareParser.ParseFile(missing, ref info));
-            Assert.Equal(missing + "," + LanguageHelper.SysLang.Nofile, info.err_message);
+            Assert.Equal(missing + "," + LanguageHelper.SysLang.Nofile, info.ErrMessage);
 
             string noInfo = Path.Combine(_dir, "noinfo.bin");
             File.WriteAllBytes(noInfo, new byte[1024]);
             Assert.False(FirmwareParser.ParseFile(noInfo, ref info));
-            Assert.Contains(LanguageHelper.SysLang.ECCError, info.err_message);
+            Assert.Contains(LanguageHelper.SysLang.ECCError, info.ErrMessage);
         }
     }
 }

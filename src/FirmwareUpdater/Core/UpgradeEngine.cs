@@ -121,7 +121,7 @@ namespace FirmwareUpdater.Core
             {
                 FirmwareParser.ParseFile(path, ref device.Firmware);
             }
-            if (!Report(UpgradeStep.LoadFirmware, firmware.FileIsOK, firmware.err_message ?? LanguageHelper.SysLang.Nofile)) return false;
+            if (!Report(UpgradeStep.LoadFirmware, firmware.FileIsOK, firmware.ErrMessage ?? LanguageHelper.SysLang.Nofile)) return false;
             string serial = firmware.FileSerialNumber;
 
             var enter = await _communicator.EnterUpdateModeAsync(device.IPAddress, device.Port, serial, token);

@@ -40,7 +40,7 @@ namespace FirmwareUpdater.Models
         public bool FileIsOK { get; set; }
 
         /// <summary>固件文件错误信息</summary>
-        public string err_message { get; set; }
+        public string ErrMessage { get; set; }
 
         /// <summary>固件文件中记录的默认 IP 地址</summary>
         public string DefaultIP { get; set; }

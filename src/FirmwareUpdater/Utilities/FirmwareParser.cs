@@ -36,7 +36,7 @@ namespace FirmwareUpdater.Utilities
         public static bool ParseFile(string LocalFile, ref FirmwareFileInfo info)
         {
             info.FileIsOK = false;
-            info.err_message = LocalFile + "," + LanguageHelper.SysLang.Nofile;
+            info.ErrMessage = LocalFile + "," + LanguageHelper.SysLang.Nofile;
             info.DefaultIP = "";
 
             if (!File.Exists(LocalFile))
@@ -45,7 +45,7 @@ namespace FirmwareUpdater.Utilities
                 return false;
             }
 
-            info.err_message = Path.GetFileName(LocalFile);
+            info.ErrMessage = Path.GetFileName(LocalFile);
 
             // 打开固件文件
             using BinaryReader br = new BinaryReader(File.Open(LocalFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
@@ -88,16 +88,16 @@ namespace FirmwareUpdater.Utilities
             br.Dispose();
 
             info.FileSize = (uint)(info.HexList.Count * 512);
-            if (!result) info.err_message += LanguageHelper.SysLang.ECCError;
-            if (!(info.HexList.Count > 0)) info.err_message += LanguageHelper.SysLang.FileError;
+            if (!result) info.ErrMessage += LanguageHelper.SysLang.ECCError;
+            if (!(info.HexList.Count > 0)) info.ErrMessage += LanguageHelper.SysLang.FileError;
             if (result)
             {
                 if (!string.IsNullOrEmpty(info.PcbCode.ToString("X2")))
-                    info.err_message += string.Format(",FilePCB={0}", info.PcbCode.ToString("X2"));
+                    info.ErrMessage += string.Format(",FilePCB={0}", info.PcbCode.ToString("X2"));
                 if (!string.IsNullOrEmpty(info.DefaultIP))
-                    info.err_message += ",IP:" + info.DefaultIP;
+                    info.ErrMessage += ",IP:" + info.DefaultIP;
                 if (!string.IsNullOrEmpty(info.FileSerialNumber))
-                    info.err_message += ",Serial:" + info.FileSerialNumber;
+                    info.ErrMessage += ",Serial:" + info.FileSerialNumber;
             }
 
             info.FileIsOK = result && info.HexList.Count > 0;
