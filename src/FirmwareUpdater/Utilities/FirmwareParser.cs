@@ -49,7 +49,6 @@ namespace FirmwareUpdater.Utilities
 
             // 打开固件文件
             using BinaryReader br = new BinaryReader(File.Open(LocalFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-            FileInfo fif = new FileInfo(LocalFile);
 
             info.Crc = 0;
             info.PcbCode = 0;
@@ -71,21 +70,18 @@ namespace FirmwareUpdater.Utilities
                 {
                     info.PcbCode = Convert.ToUInt16((hexRec.buf[1] * 256 + hexRec.buf[0]) & 0xffff);
                     info.Crc = Convert.ToUInt16((hexRec.buf[3] * 256 + hexRec.buf[2]) & 0xffff);
-                    info.DefaultIP = System.Text.Encoding.Default.GetString(hexRec.buf, 4, 15);
+                    info.DefaultIP = Encoding.Default.GetString(hexRec.buf, 4, 15);
                     info.FileSerialNumber = Encoding.Default.GetString(hexRec.buf, 19, 6);
                     if (hexRec.buf.Length >= 41)
                     {
-                        byte[] _serial = new byte[16];
-                        Array.Copy(hexRec.buf, 25, _serial, 0, 16);
-                        GetSerialLine(_serial, ref info); // 解析加密数据获取文件序列号
+                        byte[] serialBlock = new byte[16];
+                        Array.Copy(hexRec.buf, 25, serialBlock, 0, 16);
+                        GetSerialLine(serialBlock, ref info); // 解析加密数据获取文件序列号
                     }
                     result = true;
                 }
                 else info.HexList.Add(hexRec);
             }
-
-            br.Close();
-            br.Dispose();
 
             info.FileSize = (uint)(info.HexList.Count * 512);
             if (!result) info.ErrMessage += LanguageHelper.SysLang.ECCError;
@@ -124,8 +120,6 @@ namespace FirmwareUpdater.Utilities
         /// </summary>
         private static void GetSerialLine(byte[] datas, ref FirmwareFileInfo info)
         {
-            bool bMatch = true;
-
             if (datas.Length < 16) return;
 
             byte[] keys = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_");
@@ -136,15 +130,15 @@ namespace FirmwareUpdater.Utilities
             {
                 // 对加密数据块进行 AES 解码
                 datas = Decrypt(datas, keys, datas.Length);
-                byte[] _devID = new byte[6];
-                Array.Copy(datas, 4, _devID, 0, 6);
-                bool bCheck = false;
+                byte[] devId = new byte[6];
+                Array.Copy(datas, 4, devId, 0, 6);
+                bool invalid = false;
                 for (int i = 0; i < 6; i++)
                 {
-                    if (_devID[i] < 0x30) bCheck |= bMatch;
-                    if (_devID[i] > 0x7A) bCheck |= bMatch;
+                    if (devId[i] < 0x30) invalid = true;
+                    if (devId[i] > 0x7A) invalid = true;
                 }
-                if (!bCheck) info.FileSerialNumber = Encoding.ASCII.GetString(_devID);
+                if (!invalid) info.FileSerialNumber = Encoding.ASCII.GetString(devId);
             }
             catch (Exception)
             {
