@@ -197,19 +197,13 @@ namespace FirmwareUpdater.Services
                 // 单设备步骤完成事件
                 engine.OnStepCompleted += (s, e) =>
                 {
-                    if (((UpgradeEngine)s).State.IsSuccess)
-                        if (string.IsNullOrEmpty(device.Firmware.DeviceSerialNumber) && ((UpgradeEngine)s).State.CurrentVersion != null)
+                    if (engine.State.IsSuccess)
+                        if (string.IsNullOrEmpty(device.Firmware.DeviceSerialNumber) && engine.State.CurrentVersion != null)
                         {
-                            device.Firmware.DeviceSerialNumber = ((UpgradeEngine)s).State.CurrentVersion.DeviceSerialNumber;
+                            device.Firmware.DeviceSerialNumber = engine.State.CurrentVersion.DeviceSerialNumber;
                         }
 
                     OnDeviceStepCompleted?.Invoke(s, e);
-                };
-
-                // 单设备升级完成事件
-                engine.OnUpgradeCompleted += (s, e) =>
-                {
-                    
                 };
 
                 // 启动单设备版本获取（不等待，让所有设备并行执行）
@@ -243,16 +237,12 @@ namespace FirmwareUpdater.Services
             _isBatchMode = false;
             _isRunning = true;
 
-            // 构建升级选项（仅包含版本查询）
-            var options = new UpgradeOptions();
-
             var engine = new UpgradeEngine(device);
 
 
             engine.OnStepCompleted += (s, e) =>
             {
                 _isRunning = false;
-                var currentE = (UpgradeEngine)s;
 
                 OnDeviceStepCompleted?.Invoke(s, e);
             };
