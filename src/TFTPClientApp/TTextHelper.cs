@@ -124,11 +124,11 @@ namespace TFTPClientApp
                 {
                     if (!string.IsNullOrEmpty(tokens[1]))
                     {
-                        string ss = tokens[1];
-                        if (CheckSerial(ss))
+                        string serial = tokens[1];
+                        if (CheckSerial(serial))
                         {
                             deviceInfo.HasFileSerial = true;
-                            deviceInfo.Firmware.FileSerialNumber = ss;
+                            deviceInfo.Firmware.FileSerialNumber = serial;
                         }
                     }
 
@@ -201,12 +201,11 @@ namespace TFTPClientApp
                     continue;
                 }
 
-                string temp = line;
                 m++;
                 if (m == device.Line)
                 {
                     var param = (device.Result == 1) ? "OK" : "";
-                    lines[i - 1] = param + " " + temp;
+                    lines[i - 1] = param + " " + line;
                     break;
                 }
             }
@@ -242,13 +241,11 @@ namespace TFTPClientApp
                     continue;
                 }
 
-                string temp = line;
                 m++;
                 if (m == device.Line)
                 {
                     // The device serial is appended as a new token after a space.
-                    temp += " " + device.Firmware.DeviceSerialNumber;
-                    lines[i - 1] = temp;
+                    lines[i - 1] = line + " " + device.Firmware.DeviceSerialNumber;
                     break;
                 }
             }

@@ -20,7 +20,7 @@ namespace STMTCPClient.Language
         /// </summary>
         static LanguageHelper()
         {
-            var path = System.IO.Path.GetTempPath();
+            var path = Path.GetTempPath();
             var fileName = path + "\\CloudV3-Update-Tool.ini";
             if (!File.Exists(fileName))
                 File.Create(fileName).Close();
@@ -33,7 +33,7 @@ namespace STMTCPClient.Language
                 // saved so later runs read it back.
                 if (CultureInfo.CurrentCulture.Name != "zh-CN")
                     selectLang = 1;                              
-                IniHelper.WriteIniString("DefaultLang", "DefaultLang", selectLang.ToString() ?? "");
+                IniHelper.WriteIniString("DefaultLang", "DefaultLang", selectLang.ToString());
             }
             else
             {
@@ -41,7 +41,7 @@ namespace STMTCPClient.Language
                 selectLang = Convert.ToInt32(lang);
             }
 
-            Langs = new List<Language.Lang>
+            Langs = new List<Lang>
             {
                 new Lang(),
                 LangEN.enLng,
