@@ -258,7 +258,7 @@ namespace FirmwareUpdater.Communication
             if (result.IsSuccess && result.Data != null && result.Data.Length >= 7)
             {
                 res = result.Data[5];
-                if (res == 0x06)
+                if (res == Protocol.ProtocolBuilder.ACK)
                 {
                     if (result.Data[3] >= 0x02)
                         status = result.Data[6];
@@ -271,7 +271,7 @@ namespace FirmwareUpdater.Communication
             // text.
             return new CommunicationResult<byte>
             {
-                IsSuccess = (res == 0x06) && pass,
+                IsSuccess = (res == Protocol.ProtocolBuilder.ACK) && pass,
                 Data = status,
                 ErrMessage = statusMsg
             };
@@ -299,7 +299,7 @@ namespace FirmwareUpdater.Communication
                 // The hardware code is little-endian in bytes 6–7; for example, 0x34, 0x12 gives
                 // 0x1234. The second branch reads it without an ACK when the reply is longer than
                 // 8 bytes. In that case Data can be nonzero while IsSuccess is false.
-                res = result.Data[5] == 0x06;
+                res = result.Data[5] == Protocol.ProtocolBuilder.ACK;
                 if (res && result.Data != null && result.Data[3] >= 0x03)
                 {
                     hardwareCode = (ushort)(result.Data[6] + (result.Data[7] << 8));
@@ -336,7 +336,7 @@ namespace FirmwareUpdater.Communication
             if (result.IsSuccess && result.Data != null && result.Data.Length >= 6)
             {
                 // 设备应回 ACK (0x06)；否则视为失败
-                result.IsSuccess = result.Data != null && result.Data.Length >= 6 && result.Data[5] == 0x06;
+                result.IsSuccess = result.Data != null && result.Data.Length >= 6 && result.Data[5] == Protocol.ProtocolBuilder.ACK;
             }
             else
             {
@@ -364,7 +364,7 @@ namespace FirmwareUpdater.Communication
             var result = await _tcpClient.SendAndReceiveAsync(request, 1000, token);
 
             // 应答第 6 字节 = 0x06 才是成功
-            result.IsSuccess &= result.Data != null && result.Data.Length >= 6 && result.Data[5] == 0x06;
+            result.IsSuccess &= result.Data != null && result.Data.Length >= 6 && result.Data[5] == Protocol.ProtocolBuilder.ACK;
 
             // IsSuccess already combines transport success with the ACK at byte 5. A validated
             // reply without ACK fails.
